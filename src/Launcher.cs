@@ -72,7 +72,7 @@ namespace QuataVel
 		fix.Controls.Add(new Label { Text = "修复 ComfyUI 内核依赖", Left = 16, Top = 46, Width = 220, ForeColor = muted });
 		Button coreFix = ToolButton("内核修复", 88, false); coreFix.Left = 928; coreFix.Top = 36; coreFix.Height = 36; coreFix.Click += delegate { SetHint("ComfyUI 内核依赖修复已启动"); InvokePip("install -r " + Quote(ComfyRequirementsFile())); };
 		ComboBox pluginCombo = Combo(CustomNodeItems()); pluginCombo.Left = 16; pluginCombo.Top = 86; pluginCombo.Width = 820;
-		Button pluginFix = ToolButton("修复该插件", 92, false); pluginFix.Left = 850; pluginFix.Top = 82; pluginFix.Height = 36; pluginFix.Click += delegate { SetHint(RepairCustomNodeRequirements(pluginCombo.SelectedItem)); };
+		Button pluginFix = ToolButton("修复该插件", 92, false); pluginFix.Left = 850; pluginFix.Top = 82; pluginFix.Height = 36; pluginFix.Click += delegate { RepairSelectedPlugin(pluginCombo.SelectedItem as string); };
 		Button repairAll = ToolButton("全部修复", 88, false); repairAll.Left = 950; repairAll.Top = 82; repairAll.Height = 36; repairAll.Click += delegate { SetHint("全部插件依赖修复已启动"); RepairAllCustomNodeRequirements(); };
 		fix.Controls.Add(coreFix); fix.Controls.Add(pluginCombo); fix.Controls.Add(pluginFix); fix.Controls.Add(repairAll);
 		fix.Controls.Add(new Label { Text = "注意：谨慎点击全部修复，一般情况下修复指定插件依赖即可", Left = 16, Top = 124, Width = 700, ForeColor = amber });

@@ -262,7 +262,7 @@ namespace QuataVel
             if (value.Equals("highvram", StringComparison.OrdinalIgnoreCase)) return 3;
             return 0;
         }
-        private static string VramValue(int index)
+        private static string VramModeFromIndex(int index)
         {
             if (index == 1) return "lowvram";
             if (index == 2) return "normalvram";
@@ -275,7 +275,7 @@ namespace QuataVel
             if (value.Equals("disableCudaMalloc", StringComparison.OrdinalIgnoreCase)) return 2;
             return 0;
         }
-        private static string CudaValue(int index)
+        private static string CudaModeFromIndex(int index)
         {
             if (index == 1) return "cudaMallocAsync";
             if (index == 2) return "disableCudaMalloc";
@@ -287,7 +287,7 @@ namespace QuataVel
             if (value.Equals("disableXformers", StringComparison.OrdinalIgnoreCase)) return 2;
             return 0;
         }
-        private static string CrossAttentionValue(int index)
+        private static string CrossAttentionModeFromIndex(int index)
         {
             if (index == 1) return "auto";
             if (index == 2) return "disableXformers";
@@ -349,6 +349,13 @@ namespace QuataVel
             StartDetachedProcess(pythonExe, "-c " + Quote(code), projectRoot, Path.Combine(logsDir, "python-check.log"), Path.Combine(logsDir, "python-check.err.log"));
             AddLog("已启动 Python/Torch 检测，查看 logs\\python-check.log。");
             SetHint("检测命令已启动");
+        }
+
+        private void InstallTorchProfile(int index)
+        {
+            if (index == 2) { InvokePythonCheck(); return; }
+            string cuda = index == 1 ? "cu128" : "cu129";
+            InvokePip("install torch torchvision torchaudio --index-url https://download.pytorch.org/whl/" + cuda);
         }
 
         private void RepairSelectedPlugin(string name)
@@ -428,7 +435,7 @@ namespace QuataVel
             stop.Click += (sender, e) => StopManagedPorts();
             diag.Click += (sender, e) => NewDiagnosticPack();
             clear.Click += (sender, e) => ClearLauncherLogs();
-            follow.Click += (sender, e) => { follow.BackColor = follow.BackColor == green ? Color.FromArgb(248,251,253) : green; follow.ForeColor = follow.BackColor == green ? Color.FromArgb(22,16,5) : text; };
+            follow.Click += new LogToolbarState { top = top, follow = follow, buttons = buttons, form = this }.ToggleFollowLog;
 
             contentPanel.Controls.Add(top);
             logBox = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Both, WordWrap = true, BackColor = Color.FromArgb(22, 22, 22), ForeColor = Color.FromArgb(235, 229, 205), BorderStyle = BorderStyle.None, Font = new Font("Consolas", 10F), Dock = DockStyle.Fill, Margin = new Padding(8) };

@@ -385,7 +385,8 @@ namespace QuataVel
             string[] files = new string[] {
                 Path.Combine(root, "config", "settings.json"),
                 Path.Combine(root, "config", "launcher-settings.json"),
-                Path.Combine(root, "config", "member-settings.json")
+                Path.Combine(root, "config", "member-settings.json"),
+                Path.Combine(root, "config", "launcher-login.json")
             };
 
             foreach (string file in files)

@@ -7,6 +7,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -146,7 +147,7 @@ namespace QuataVel
             actionCard.Controls.Add(resultBox);
             scroll.Controls.Add(actionCard);
 
-            refreshButton.Click += (sender, args) => RefreshAnnouncement(apiBaseUrl, announcementBox);
+            refreshButton.Click += (sender, args) => RefreshMemberStatus(apiBaseUrl, resultBox);
             refreshAnnouncementButton.Click += (sender, args) => RefreshAnnouncement(apiBaseUrl, announcementBox);
             checkUpdateButton.Click += (sender, args) => CheckMemberUpdates(apiBaseUrl, updateInfo, false);
             updatePluginButton.Click += (sender, args) => CheckMemberUpdates(apiBaseUrl, updateInfo, true);
@@ -282,7 +283,7 @@ namespace QuataVel
                     {
                         try { ClearInstalledPhotoshopPlugins(false); } catch { }
                         var dialog = new SaveFileDialog { FileName = "PELRERIX-Photoshop-UXP-Plugin-" + version + ".zip", Filter = "Plugin ZIP|*.zip|All Files|*.*" };
-                        if (dialog.ShowDialog(this) == DialogResult.OK)
+                        if ((DialogResult)Invoke(new Func<DialogResult>(() => dialog.ShowDialog(this))) == DialogResult.OK)
                         {
                             UpdatePluginFromServerUrl(url, dialog.FileName, version, sha);
                             if (mainUiStarted)
@@ -338,7 +339,7 @@ namespace QuataVel
                     if (installIfAvailable && available && !string.IsNullOrWhiteSpace(url))
                     {
                         var dialog = new SaveFileDialog { FileName = "GALVIRIA-Launcher-" + version + ".zip", Filter = "Launcher ZIP|*.zip|All Files|*.*" };
-                        if (dialog.ShowDialog(this) == DialogResult.OK)
+                        if ((DialogResult)Invoke(new Func<DialogResult>(() => dialog.ShowDialog(this))) == DialogResult.OK)
                         {
                             UpdatePluginFromServerUrl(url, dialog.FileName, version, sha);
                             AddLog("启动器更新包已下载：" + dialog.FileName + "，解压覆盖后即可完成替换。");
@@ -613,6 +614,171 @@ namespace QuataVel
             }
             if (!String.IsNullOrWhiteSpace(roaming)) targets.Add(Path.Combine(roaming, "Adobe", "UXP", "Plugins", "External", "GALVIRIA"));
             return targets.Where(item => !String.IsNullOrWhiteSpace(item)).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        }
+
+        private IEnumerable<string> PhotoshopApplicationRoots()
+        {
+            string programFiles = Environment.GetEnvironmentVariable("ProgramFiles");
+            if (String.IsNullOrWhiteSpace(programFiles) || !Directory.Exists(Path.Combine(programFiles, "Adobe"))) return new string[0];
+            return Directory.GetDirectories(Path.Combine(programFiles, "Adobe"), "Adobe Photoshop*");
+        }
+
+        private List<string> GetPluginInstallTargets()
+        {
+            return GetPhotoshopPluginTargets().Concat(GetUxpExternalPluginTargets()).ToList();
+        }
+
+        private string InstallAllPlugins()
+        {
+            string source = PluginSourceDir();
+            if (!File.Exists(Path.Combine(source, "manifest.json"))) return "找不到插件源码（缺少 manifest.json）：" + source;
+            List<string> targets = GetPluginInstallTargets();
+            if (targets.Count == 0) return "没有检测到 Photoshop 插件安装目录。";
+            var lines = new List<string>();
+            foreach (string target in targets)
+            {
+                try
+                {
+                    if (Directory.Exists(target)) Directory.Delete(target, true);
+                    CopyDirectory(source, target);
+                    lines.Add("已安装：" + target);
+                }
+                catch (Exception ex)
+                {
+                    lines.Add("安装失败：" + target + "  " + ex.Message);
+                }
+            }
+            return String.Join("\r\n", lines.ToArray());
+        }
+
+        private void InstallPluginToPhotoshop()
+        {
+            AddLog("插件安装结果：\r\n" + InstallAllPlugins());
+            SetHint("插件安装完成");
+        }
+
+        private void ClearInstalledPhotoshopPlugins(bool showMessage = true)
+        {
+            int removed = 0;
+            foreach (string target in GetPluginInstallTargets().Where(Directory.Exists))
+            {
+                Directory.Delete(target, true);
+                AddLog("已清除插件：" + target);
+                removed++;
+            }
+            string message = removed == 0 ? "没有找到已安装的插件。" : "已清除 " + removed + " 个已安装的插件目录。";
+            AddLog(message);
+            if (showMessage) MessageBox.Show(this, message, "清除插件", MessageBoxButtons.OK, MessageBoxIcon.Information);
+        }
+
+        private string InstalledPhotoshopPluginVersion()
+        {
+            string manifest = GetPluginInstallTargets().Select(item => Path.Combine(item, "manifest.json")).FirstOrDefault(File.Exists);
+            return manifest == null ? "" : ExtractJsonString(File.ReadAllText(manifest, Encoding.UTF8), "version");
+        }
+
+        private void OpenPluginSource()
+        {
+            Process.Start("explorer.exe", PluginSourceDir());
+            SetHint("已打开插件目录");
+        }
+
+        private void OpenPluginInstallRoot()
+        {
+            string target = GetPluginInstallTargets().FirstOrDefault(Directory.Exists);
+            if (target == null)
+            {
+                AddLog("没有找到已安装的插件目录，请先点击“一键安装到 PS”。");
+                return;
+            }
+            Process.Start("explorer.exe", target);
+            SetHint("已打开插件安装目录");
+        }
+
+        private bool UpdatePluginFromServerUrl(string url, string savePath, string version, string sha256)
+        {
+            try
+            {
+                AddLog("正在下载更新包 " + version + "：" + url);
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(savePath)));
+                using (var client = new WebClient()) client.DownloadFile(url, savePath);
+                AddLog("更新包已下载：" + savePath);
+                if (!String.IsNullOrWhiteSpace(sha256))
+                {
+                    string actual;
+                    using (SHA256 sha = SHA256.Create())
+                    using (Stream stream = File.OpenRead(savePath)) actual = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "");
+                    if (!actual.Equals(sha256.Trim(), StringComparison.OrdinalIgnoreCase))
+                    {
+                        AddLog("更新包 sha256 校验失败，未替换任何文件。");
+                        return false;
+                    }
+                    AddLog("更新包 sha256 校验通过。");
+                }
+                using (ZipArchive zip = ZipFile.OpenRead(savePath))
+                {
+                    if (zip.GetEntry("manifest.json") == null) return true;
+                }
+                string source = PluginSourceDir();
+                if (Directory.Exists(source)) Directory.Delete(source, true);
+                ZipFile.ExtractToDirectory(savePath, source);
+                AddLog("插件源码已替换：" + source);
+                AddLog("插件安装结果：\r\n" + InstallAllPlugins());
+                return true;
+            }
+            catch (Exception ex)
+            {
+                AddLog("插件更新失败：" + ex.Message);
+                return false;
+            }
+        }
+
+        private void UpdatePluginFromServer()
+        {
+            string apiBaseUrl = LauncherSettings.Read(projectRoot, "apiBaseUrl", MemberApiBaseUrl);
+            SetHint("正在检查插件更新");
+            Task.Run(() =>
+            {
+                string url = "";
+                string version = "";
+                string sha = "";
+                try
+                {
+                    string body = HttpJson(CombineUrl(apiBaseUrl, "/api/plugin/version/latest"), "GET", "", currentToken);
+                    version = ExtractJsonString(body, "version");
+                    sha = ExtractJsonString(body, "sha256");
+                    url = ExtractJsonString(body, "download_url");
+                    if (string.IsNullOrWhiteSpace(url)) url = ExtractJsonString(body, "downloadUrl");
+                }
+                catch (Exception ex)
+                {
+                    AddLog("读取线上插件版本失败：" + ex.Message);
+                }
+                if (string.IsNullOrWhiteSpace(url)) url = LauncherSettings.Read(projectRoot, "pluginUpdateUrl", "");
+                string hint = "没有可下载的插件更新包";
+                if (!string.IsNullOrWhiteSpace(url))
+                {
+                    string savePath = Path.Combine(outputsDir, "packages", "GALVIRIA-plugin-update" + (string.IsNullOrWhiteSpace(version) ? "" : "-" + version) + ".zip");
+                    hint = UpdatePluginFromServerUrl(url, savePath, version, sha) ? "插件更新完成" : "插件更新失败";
+                }
+                AddLog(hint);
+                BeginInvoke(new Action(() => SetHint(hint)));
+            });
+        }
+
+        private static int CompareVersionText(string left, string right)
+        {
+            string[] a = (left ?? "").Trim().TrimStart('v', 'V').Split('.');
+            string[] b = (right ?? "").Trim().TrimStart('v', 'V').Split('.');
+            for (int i = 0; i < Math.Max(a.Length, b.Length); i++)
+            {
+                int x;
+                int y;
+                int.TryParse(i < a.Length ? a[i] : "0", out x);
+                int.TryParse(i < b.Length ? b[i] : "0", out y);
+                if (x != y) return x.CompareTo(y);
+            }
+            return 0;
         }
     }
 }

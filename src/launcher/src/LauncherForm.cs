@@ -164,7 +164,7 @@ public sealed partial class LauncherForm : Form {
         ShowStartPage();
         MarkStartingStatus();
         System.Threading.Tasks.Task.Run(() => {
-            string code = ServiceStarter.Start(projectRoot);
+            string code = ServiceStarter.Start(projectRoot).ToString();
             if (!IsDisposed) {
                 try {
                     BeginInvoke(new Action(() => {
