@@ -65,6 +65,9 @@ namespace QuataVel.Tests
             {
                 string api = h.StartMemberApi();
                 h.Open().Click("▣  插件安装");
+                var logBox = h.Field<TextBox>("logBox");
+                bool offUiThread = false;
+                logBox.TextChanged += delegate { offUiThread |= logBox.InvokeRequired; };
                 h.Click("插件更新");
                 Assert.True(h.WaitFor(() => h.Hint == "没有可下载的插件更新包"), h.Hint);
                 Harness.Publish("manual-package.zip", "0.3.13");
@@ -77,6 +80,8 @@ namespace QuataVel.Tests
                 Assert.True(h.WaitFor(() => Harness.Log.Contains("更新包 sha256 校验通过。")), Harness.Log);
                 Assert.True(h.WaitFor(() => Harness.Read("photoshop-uxp-plugin/manifest.json").Contains("0.3.12")));
                 Assert.True(h.WaitFor(() => Harness.Read("Program Files/Adobe/Adobe Photoshop 2025/Plug-ins/GALVIRIA/manifest.json").Contains("0.3.12")));
+                Assert.True(h.WaitFor(() => logBox.Text.Contains("插件更新完成")), logBox.Text);
+                Assert.False(offUiThread, "the log box was written from a background task");
             }
         }
 

@@ -47,6 +47,7 @@ public sealed partial class LauncherForm : Form {
         AddLogFileOnly(message);
         try {
             if (logBox != null && !logBox.IsDisposed) {
+                if (logBox.InvokeRequired) { logBox.BeginInvoke(new Action(() => { logBox.AppendText(line); if (followLog) logBox.ScrollToCaret(); })); return; }
                 logBox.AppendText(line);
                 if (followLog) logBox.ScrollToCaret();
             }
