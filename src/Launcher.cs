@@ -150,7 +150,7 @@ namespace QuataVel
 	            metadata.CheckedChanged += delegate { updatePreview(); };
 	            custom.TextChanged += delegate { updatePreview(); };
 	            Button save = ToolButton("保存参数", 88, true); save.Left = 820; save.Top = 308; save.Height = 30; save.Click += delegate { vramMode = VramModeFromIndex(vramCombo.SelectedIndex); cudaAllocator = CudaModeFromIndex(cudaCombo.SelectedIndex); crossAttentionMode = CrossAttentionModeFromIndex(crossCombo.SelectedIndex); autoShowWindow = show.Checked; disableMetadata = metadata.Checked; customLaunchArgs = custom.Text.Trim(); SaveLauncherSettings(); SetHint("启动参数已保存"); MessageBox.Show(this, "启动参数已保存。", "保存完成", MessageBoxButtons.OK, MessageBoxIcon.Information); };
-	            Button reset = ToolButton("恢复默认", 88, false); reset.Left = 948; reset.Top = 308; reset.Height = 30; reset.Click += delegate { vramCombo.SelectedIndex = 0; cudaCombo.SelectedIndex = 0; crossCombo.SelectedIndex = 0; show.Checked = false; metadata.Checked = false; custom.Text = ""; preview.Text = BuildComfyArguments(); SetHint("参数已恢复默认"); };
+	            Button reset = ToolButton("恢复默认", 88, false); reset.Left = 948; reset.Top = 308; reset.Height = 30; reset.Click += delegate { vramCombo.SelectedIndex = 0; cudaCombo.SelectedIndex = 0; crossCombo.SelectedIndex = 0; show.Checked = false; metadata.Checked = false; custom.Text = ""; updatePreview(); SetHint("参数已恢复默认"); };
 	            args.Controls.Add(show); args.Controls.Add(metadata);
 	            args.Controls.Add(new Label { Text = "自定义启动参数", Left = 16, Top = 220, Width = 180, ForeColor = muted });
 	            args.Controls.Add(new Label { Text = "启动命令预览", Left = 16, Top = 264, Width = 180, ForeColor = muted });

@@ -197,7 +197,7 @@ namespace QuataVel
                     UseShellExecute = false,
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
-                using (Process p = Process.Start(psi)) { if (p != null) p.WaitForExit(8000); }
+                using (Process p = Process.Start(psi)) { if (p != null && !(p.WaitForExit(8000) && p.ExitCode == 0)) throw new Exception("powershell 执行失败或超时。"); }
                 AddLog("桌面快捷方式已创建：" + shortcut);
                 SetHint("桌面快捷方式已创建");
                 if (showMessage) MessageBox.Show(this, "桌面已经添加快捷方式。", "快捷方式", MessageBoxButtons.OK, MessageBoxIcon.Information);

@@ -268,7 +268,9 @@ namespace QuataVel
                 return;
             }
 
-            ProcessStartInfo psi = new ProcessStartInfo(fileName, arguments)
+            string wrapper = Path.Combine(logsDir, "run-" + name + "-" + DateTime.Now.ToString("yyyyMMdd-HHmmss-fff") + ".cmd");
+            File.WriteAllLines(wrapper, new[] { "@echo off", "chcp 65001 >nul", Quote(fileName) + " " + EscapeCmd(arguments) + " >>" + Quote(stdout) + " 2>>" + Quote(stderr) }, new UTF8Encoding(false));
+            ProcessStartInfo psi = new ProcessStartInfo("cmd.exe", "/c " + Quote(wrapper))
             {
                 WorkingDirectory = workingDirectory,
                 UseShellExecute = false,
@@ -375,6 +377,19 @@ namespace QuataVel
         private static string Quote(string value)
         {
             return "\"" + value.Replace("\"", "\\\"") + "\"";
+        }
+
+        internal static string EscapeCmd(string value)
+        {
+            StringBuilder sb = new StringBuilder();
+            bool quoted = false;
+            foreach (char ch in value)
+            {
+                if (ch == '"') quoted = !quoted;
+                else if (!quoted && "^&|<>".IndexOf(ch) >= 0) sb.Append('^');
+                sb.Append(ch);
+            }
+            return sb.ToString();
         }
     }
 

@@ -163,9 +163,12 @@ namespace QuataVel.Tests
                 h.Click("安装");
                 Assert.Equal("请输入要安装的依赖名称。", h.Hint);
                 Wheel("1.0");
-                h.Field<TextBox>("packageText").Text = "tinypkg --find-links " + Wheels;
+                File.Delete(Path.Combine(Harness.Root, "ComfyUI", "=1.0"));
+                h.Field<TextBox>("packageText").Text = "tinypkg>=1.0 --find-links " + Wheels;
                 h.Click("安装");
                 Assert.True(h.WaitFor(() => Installed() == "tinypkg-1.0.dist-info"));
+                Assert.False(File.Exists(Path.Combine(Harness.Root, "ComfyUI", "=1.0")), "the version constraint must reach pip, not redirect its output");
+                Assert.Contains("-m pip install tinypkg>=1.0 --find-links", Harness.Read("logs/pip.stdout.log"));
                 Wheel("1.1");
                 h.Click("更新");
                 Assert.True(h.WaitFor(() => Installed() == "tinypkg-1.1.dist-info"));

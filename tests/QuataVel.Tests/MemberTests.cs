@@ -87,6 +87,8 @@ namespace QuataVel.Tests
                 Directory.CreateDirectory(Path.Combine(Harness.PluginTarget, "old"));
                 Harness.Publish("GALVIRIA-plugin-v0.3.12.zip", "0.3.12");
                 h.FileAnswer = Path.Combine(Harness.Root, "outputs", "plugin-download.zip");
+                bool keptUntilConfirmed = false;
+                h.BeforeFileAnswer = () => keptUntilConfirmed = Directory.Exists(Path.Combine(Harness.PluginTarget, "old"));
                 h.Click("更新插件");
                 Assert.True(h.WaitFor(() => UpdateInfo(h).Text.Contains("插件更新已安装完成。")), UpdateInfo(h).Text);
                 Assert.Contains("插件已安装版本：0.3.12", UpdateInfo(h).Text);
@@ -94,6 +96,7 @@ namespace QuataVel.Tests
                 Assert.Contains("\"version\": \"0.3.12\"", Harness.Read("Program Files/Adobe/Adobe Photoshop 2025/Plug-ins/GALVIRIA/manifest.json"));
                 Assert.False(Directory.Exists(Path.Combine(Harness.PluginTarget, "old")));
                 Assert.Contains("更新包 sha256 校验通过。", Harness.Log);
+                Assert.True(keptUntilConfirmed, "the installed plug-in is kept while the save dialog asks");
             }
         }
 
@@ -108,6 +111,8 @@ namespace QuataVel.Tests
                 h.Click("更新插件");
                 Assert.True(h.WaitFor(() => Harness.Log.Contains("更新包 sha256 校验失败，未替换任何文件。")), Harness.Log);
                 Assert.Contains("\"version\": \"0.3.11\"", Harness.Read("photoshop-uxp-plugin/manifest.json"));
+                Assert.True(h.WaitFor(() => UpdateInfo(h).Text.Contains("插件更新失败")), UpdateInfo(h).Text);
+                Assert.DoesNotContain("插件更新已安装完成。", UpdateInfo(h).Text);
             }
         }
 

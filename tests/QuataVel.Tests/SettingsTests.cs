@@ -50,7 +50,7 @@ namespace QuataVel.Tests
                 Assert.Contains("\"disableMetadata\": \"true\"", settings);
                 h.Click("恢复默认");
                 Assert.True(combos.All(c => c.SelectedIndex == 0));
-                Assert.Equal("main.py --lowvram --disable-cuda-malloc --disable-xformers --use-pytorch-cross-attention --disable-metadata --preview-method auto", preview.Text);
+                Assert.Equal("--use-xformers ", preview.Text);
                 Harness.StartServices();
                 Assert.Contains("main.py --lowvram --disable-cuda-malloc --disable-xformers --use-pytorch-cross-attention --disable-metadata --preview-method auto", Harness.Read("logs/comfyui.stdout.log"));
             }

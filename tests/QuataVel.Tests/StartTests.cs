@@ -27,13 +27,14 @@ namespace QuataVel.Tests
         [Fact]
         public void StartServicesStartsBothServicesAndLeavesHealthyOnesRunning()
         {
-            using (new Harness())
+            using (var h = new Harness())
             {
                 Assert.Equal(0, Harness.StartServices());
                 var first = Harness.Listeners();
                 string log = Harness.Read("logs/service-start.log");
-                Assert.Contains("已启动 bridge PID " + first[7868], log);
-                Assert.Contains("已启动 comfyui PID " + first[8188], log);
+                Assert.Contains("已启动 bridge PID " + Parent(first[7868]) + Environment.NewLine, log);
+                Assert.Contains("已启动 comfyui PID " + Parent(first[8188]) + Environment.NewLine, log);
+                Assert.True(h.WaitFor(() => Harness.Read("logs/comfyui.stdout.log").Contains("ComfyUI stand-in started on 127.0.0.1:8188"), 10), "the services' output still reaches their logs after the launcher has exited");
                 Assert.Contains("START node", Harness.Read("logs/bridge.stdout.log"));
                 Assert.Contains("main.py --disable-xformers --use-pytorch-cross-attention =====", Harness.Read("logs/comfyui.stderr.log"));
                 Assert.Equal(0, Harness.StartServices());
@@ -42,6 +43,9 @@ namespace QuataVel.Tests
                 Assert.Equal(first[8188], Harness.Listeners()[8188]);
             }
         }
+
+        // The wrapper (cmd.exe) that runs a service with its output sent to the service's logs.
+        private static int Parent(int pid) { return int.Parse(File.ReadAllText("/proc/" + pid + "/stat").Split(')')[1].Split(' ')[2]); }
 
         [Fact]
         public void SignInShowsTheRefusalAsksForBothFieldsAndPrefillsTheLastName()

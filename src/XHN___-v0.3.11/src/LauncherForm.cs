@@ -281,15 +281,15 @@ namespace QuataVel
                     updateInfo.BeginInvoke(new Action(() => updateInfo.Text = text));
                     if (installIfAvailable && available && !string.IsNullOrWhiteSpace(url))
                     {
-                        try { ClearInstalledPhotoshopPlugins(false); } catch { }
                         var dialog = new SaveFileDialog { FileName = "PELRERIX-Photoshop-UXP-Plugin-" + version + ".zip", Filter = "Plugin ZIP|*.zip|All Files|*.*" };
                         if ((DialogResult)Invoke(new Func<DialogResult>(() => dialog.ShowDialog(this))) == DialogResult.OK)
                         {
-                            UpdatePluginFromServerUrl(url, dialog.FileName, version, sha);
+                            try { ClearInstalledPhotoshopPlugins(false); } catch { }
+                            bool updated = UpdatePluginFromServerUrl(url, dialog.FileName, version, sha);
                             if (mainUiStarted)
                             {
                                 string installVersion = InstalledPhotoshopPluginVersion();
-                                string installInfo = "插件当前版本：" + PluginVersion() + "\r\n插件已安装版本：" + (string.IsNullOrWhiteSpace(installVersion) ? "未知" : installVersion) + "\r\n最新版本：" + (string.IsNullOrWhiteSpace(version) ? "未发布" : version) + "\r\n插件更新已安装完成。";
+                                string installInfo = "插件当前版本：" + PluginVersion() + "\r\n插件已安装版本：" + (string.IsNullOrWhiteSpace(installVersion) ? "未知" : installVersion) + "\r\n最新版本：" + (string.IsNullOrWhiteSpace(version) ? "未发布" : version) + (updated ? "\r\n插件更新已安装完成。" : "\r\n插件更新失败，详情见日志。");
                                 updateInfo.BeginInvoke(new Action(() => updateInfo.Text = installInfo));
                             }
                         }
@@ -341,8 +341,8 @@ namespace QuataVel
                         var dialog = new SaveFileDialog { FileName = "GALVIRIA-Launcher-" + version + ".zip", Filter = "Launcher ZIP|*.zip|All Files|*.*" };
                         if ((DialogResult)Invoke(new Func<DialogResult>(() => dialog.ShowDialog(this))) == DialogResult.OK)
                         {
-                            UpdatePluginFromServerUrl(url, dialog.FileName, version, sha);
-                            AddLog("启动器更新包已下载：" + dialog.FileName + "，解压覆盖后即可完成替换。");
+                            if (UpdatePluginFromServerUrl(url, dialog.FileName, version, sha))
+                                AddLog("启动器更新包已下载：" + dialog.FileName + "，解压覆盖后即可完成替换。");
                         }
                     }
                 }
@@ -662,9 +662,16 @@ namespace QuataVel
             int removed = 0;
             foreach (string target in GetPluginInstallTargets().Where(Directory.Exists))
             {
-                Directory.Delete(target, true);
-                AddLog("已清除插件：" + target);
-                removed++;
+                try
+                {
+                    Directory.Delete(target, true);
+                    AddLog("已清除插件：" + target);
+                    removed++;
+                }
+                catch (Exception ex)
+                {
+                    AddLog("清除插件失败：" + target + "  " + ex.Message);
+                }
             }
             string message = removed == 0 ? "没有找到已安装的插件。" : "已清除 " + removed + " 个已安装的插件目录。";
             AddLog(message);

@@ -70,7 +70,7 @@ public sealed partial class LauncherForm : Form {
     private void ClearLauncherLogs() {
         try {
             Directory.CreateDirectory(logsDir);
-            foreach (string file in Directory.GetFiles(logsDir, "*.log", SearchOption.TopDirectoryOnly)) File.WriteAllText(file, "", Encoding.UTF8);
+            foreach (string file in Directory.GetFiles(logsDir, "*.log", SearchOption.TopDirectoryOnly)) File.Open(file, FileMode.Truncate, FileAccess.Write, FileShare.ReadWrite).Dispose();
             if (logBox != null && !logBox.IsDisposed) logBox.Clear();
             AddLog("日志已清空。");
             SetHint("日志文件已清空");
@@ -243,9 +243,9 @@ public sealed partial class LauncherForm : Form {
                 "@echo off",
                 "chcp 65001 >nul",
                 "cd /d " + Quote(workingDirectory),
-                "echo " + marker + ">>" + Quote(stdout),
-                "echo " + marker + ">>" + Quote(stderr),
-                Quote(fileName) + " " + arguments + " >>" + Quote(stdout) + " 2>>" + Quote(stderr)
+                "echo " + ServiceStarter.EscapeCmd(marker) + ">>" + Quote(stdout),
+                "echo " + ServiceStarter.EscapeCmd(marker) + ">>" + Quote(stderr),
+                Quote(fileName) + " " + ServiceStarter.EscapeCmd(arguments) + " >>" + Quote(stdout) + " 2>>" + Quote(stderr)
             };
             File.WriteAllLines(wrapper, wrapperLines, Encoding.UTF8);
             ProcessStartInfo psi = new ProcessStartInfo("cmd.exe", "/c " + Quote(wrapper)) {
@@ -255,8 +255,8 @@ public sealed partial class LauncherForm : Form {
                 WindowStyle = ProcessWindowStyle.Hidden
             };
             ApplyRuntimeEnvironment(psi);
-            Process p = Process.Start(psi);
-            AddLog("已启动进程：" + Path.GetFileName(fileName) + " PID " + (p != null ? p.Id.ToString() : "?"));
+            using (Process p = Process.Start(psi))
+                AddLog("已启动进程：" + Path.GetFileName(fileName) + " PID " + (p != null ? p.Id.ToString() : "?"));
         } catch (Exception ex) {
             AddLog("启动失败：" + ex.Message);
         }
@@ -288,8 +288,8 @@ public sealed partial class LauncherForm : Form {
                 WindowStyle = ProcessWindowStyle.Hidden
             };
             ApplyRuntimeEnvironment(psi);
-            Process p = Process.Start(psi);
-            AddLog("后台命令已启动 PID " + (p != null ? p.Id.ToString() : "?"));
+            using (Process p = Process.Start(psi))
+                AddLog("后台命令已启动 PID " + (p != null ? p.Id.ToString() : "?"));
         } catch (Exception ex) {
             AddLog("后台命令启动失败：" + ex.Message);
             SetHint("后台命令启动失败");
@@ -460,12 +460,20 @@ public sealed partial class LauncherForm : Form {
 
     private IEnumerable<string> Tail(string file, int count) {
         try {
-            return File.ReadLines(file, Encoding.UTF8).Reverse().Take(count).Reverse().ToArray();
+            return ReadLinesShared(file, Encoding.UTF8).Reverse().Take(count).Reverse().ToArray();
         } catch {
-            try { return File.ReadLines(file, Encoding.Default).Reverse().Take(count).Reverse().ToArray(); }
+            try { return ReadLinesShared(file, Encoding.Default).Reverse().Take(count).Reverse().ToArray(); }
             catch { return new[] { "无法读取日志：" + file }; }
         }
     }
+
+    private static IEnumerable<string> ReadLinesShared(string file, Encoding encoding) {
+        using (StreamReader reader = new StreamReader(OpenShared(file), encoding)) {
+            for (string line = reader.ReadLine(); line != null; line = reader.ReadLine()) yield return line;
+        }
+    }
+
+    private static FileStream OpenShared(string file) { return new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite); }
 
     private static string Quote(string value) { return "\"" + value.Replace("\"", "\\\"") + "\""; }
     private static string DisplayAlias(string value) { return value; }
@@ -473,7 +481,7 @@ public sealed partial class LauncherForm : Form {
     private static void CopyDirectory(string source, string dest) {
         if (!Directory.Exists(source)) return;
         Directory.CreateDirectory(dest);
-        foreach (var file in Directory.GetFiles(source)) File.Copy(file, Path.Combine(dest, Path.GetFileName(file)), true);
+        foreach (var file in Directory.GetFiles(source)) using (FileStream input = OpenShared(file)) using (FileStream output = File.Create(Path.Combine(dest, Path.GetFileName(file)))) input.CopyTo(output);
         foreach (var dir in Directory.GetDirectories(source)) CopyDirectory(dir, Path.Combine(dest, Path.GetFileName(dir)));
     }
 
