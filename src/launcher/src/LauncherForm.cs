@@ -238,13 +238,13 @@ public sealed partial class LauncherForm : Form {
             Directory.CreateDirectory(Path.GetDirectoryName(stdout));
             string stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss-fff");
             string wrapper = Path.Combine(logsDir, "run-" + safeNameForFile(Path.GetFileNameWithoutExtension(fileName), "task") + "-" + stamp + ".cmd");
-            string marker = "===== " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " START " + fileName + " " + arguments + " =====";
+            string marker = ServiceStarter.EscapeCmd("===== " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " START " + fileName + " " + arguments + " =====");
             string[] wrapperLines = {
                 "@echo off",
                 "chcp 65001 >nul",
                 "cd /d " + Quote(workingDirectory),
-                "echo " + ServiceStarter.EscapeCmd(marker) + ">>" + Quote(stdout),
-                "echo " + ServiceStarter.EscapeCmd(marker) + ">>" + Quote(stderr),
+                "echo " + marker + ">>" + Quote(stdout),
+                "echo " + marker + ">>" + Quote(stderr),
                 Quote(fileName) + " " + ServiceStarter.EscapeCmd(arguments) + " >>" + Quote(stdout) + " 2>>" + Quote(stderr)
             };
             File.WriteAllLines(wrapper, wrapperLines, Encoding.UTF8);
