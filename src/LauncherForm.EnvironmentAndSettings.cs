@@ -49,8 +49,8 @@ namespace QuataVel
 		Button installPlugins = ToolButton("一键安装PS插件", 138, true); installPlugins.Left = 800; installPlugins.Top = 174; installPlugins.Height = 34; installPlugins.Click += delegate { SetHint("插件安装完成"); MessageBox.Show(this, InstallAllPlugins(), "插件安装结果", MessageBoxButtons.OK, MessageBoxIcon.Information); };
 		overview.Controls.Add(statusText); overview.Controls.Add(check); overview.Controls.Add(baseInstall); overview.Controls.Add(repairMissing); overview.Controls.Add(openRoot); overview.Controls.Add(openComfy); overview.Controls.Add(openLogsBtn); overview.Controls.Add(installPlugins); scroll.Controls.Add(overview); y += 226 + 16;
 
-		Panel warn = new Panel { Left = 16, Top = y, Width = 1080, Height = 32, BackColor = Color.FromArgb(54, 40, 0) }; warn.Paint += delegate(object s, PaintEventArgs e) { using (Pen p = new Pen(amber)) { e.Graphics.DrawLine(p, 0, 31, warn.Width, 31); } };
-		warn.Controls.Add(new Label { Text = "△ 依赖有冲突属于正常现象，只要不影响使用不必一定要解决冲突", Dock = DockStyle.Fill, ForeColor = amber, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(16, 0, 0, 0) });
+		Panel warn = new Panel { Left = 16, Top = y, Width = 1080, Height = 32, BackColor = Color.FromArgb(54, 40, 0) }; warn.Paint += delegate(object s, PaintEventArgs e) { using (Pen p = new Pen(warning)) { e.Graphics.DrawLine(p, 0, 31, warn.Width, 31); } };
+		warn.Controls.Add(new Label { Text = "△ 依赖有冲突属于正常现象，只要不影响使用不必一定要解决冲突", Dock = DockStyle.Fill, ForeColor = warning, TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(16, 0, 0, 0) });
 		scroll.Controls.Add(warn); y += 32 + 16;
 
 		Panel torch = Card(); torch.Left = 16; torch.Top = y; torch.Width = 1080; torch.Height = 94; torch.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
@@ -75,7 +75,7 @@ namespace QuataVel
 		Button pluginFix = ToolButton("修复该插件", 92, false); pluginFix.Left = 850; pluginFix.Top = 82; pluginFix.Height = 36; pluginFix.Click += delegate { RepairSelectedPlugin(pluginCombo.SelectedItem as string); };
 		Button repairAll = ToolButton("全部修复", 88, false); repairAll.Left = 950; repairAll.Top = 82; repairAll.Height = 36; repairAll.Click += delegate { SetHint("全部插件依赖修复已启动"); RepairAllCustomNodeRequirements(); };
 		fix.Controls.Add(coreFix); fix.Controls.Add(pluginCombo); fix.Controls.Add(pluginFix); fix.Controls.Add(repairAll);
-		fix.Controls.Add(new Label { Text = "注意：谨慎点击全部修复，一般情况下修复指定插件依赖即可", Left = 16, Top = 124, Width = 700, ForeColor = amber });
+		fix.Controls.Add(new Label { Text = "注意：谨慎点击全部修复，一般情况下修复指定插件依赖即可", Left = 16, Top = 124, Width = 700, ForeColor = warning });
 		scroll.Controls.Add(fix); y += 154 + 16;
 
 		Panel install2 = Card(); install2.Left = 16; install2.Top = y; install2.Width = 1080; install2.Height = 218; install2.Controls.Add(SectionTitle("单个依赖安装"));
@@ -84,13 +84,13 @@ namespace QuataVel
 		Button uninstall = ToolButton("卸载", 70, false); uninstall.Left = 904; uninstall.Top = 42; uninstall.Height = 36; uninstall.Click += delegate { InvokePipPackage("uninstall -y", packageText.Text, "请输入要卸载的依赖名称。"); };
 		Button installPkg = ToolButton("安装", 70, false); installPkg.Left = 978; installPkg.Top = 42; installPkg.Height = 36; installPkg.Click += delegate { InvokePipPackage("install", packageText.Text, "请输入要安装的依赖名称。"); };
 		install2.Controls.Add(packageText); install2.Controls.Add(update); install2.Controls.Add(uninstall); install2.Controls.Add(installPkg);
-		install2.Controls.Add(new Label { Text = "格式说明：如 pydantic numpy==2.2.2 torch>=2.0.0，支持附加参数。", Left = 16, Top = 84, Width = 760, ForeColor = amber });
+		install2.Controls.Add(new Label { Text = "格式说明：如 pydantic numpy==2.2.2 torch>=2.0.0，支持附加参数。", Left = 16, Top = 84, Width = 760, ForeColor = warning });
 		install2.Controls.Add(new Label { Text = "Wheel 安装", Left = 16, Top = 118, Width = 200, Height = 24, ForeColor = text, Font = new Font("Microsoft YaHei UI", 12, FontStyle.Bold) });
 		wheelText = InputBox(""); wheelText.Left = 16; wheelText.Top = 150; wheelText.Width = 860;
 		Button pickWheel = ToolButton("打开", 70, false); pickWheel.Left = 890; pickWheel.Top = 146; pickWheel.Height = 36; pickWheel.Click += delegate { PickFile(wheelText, "Wheel files (*.whl)|*.whl|All files (*.*)|*.*"); SetHint(string.IsNullOrWhiteSpace(wheelText.Text) ? "未选择 Wheel 文件" : "已选择 Wheel 文件"); };
 		Button installWheel = ToolButton("安装", 70, false); installWheel.Left = 966; installWheel.Top = 146; installWheel.Height = 36; installWheel.Click += delegate { InvokeWheelInstall(wheelText.Text); };
 		install2.Controls.Add(wheelText); install2.Controls.Add(pickWheel); install2.Controls.Add(installWheel);
-		install2.Controls.Add(new Label { Text = "说明：支持通过打开选择本地 .whl 文件，或直接粘贴 .whl 路径后点击安装。", Left = 16, Top = 188, Width = 760, ForeColor = amber });
+		install2.Controls.Add(new Label { Text = "说明：支持通过打开选择本地 .whl 文件，或直接粘贴 .whl 路径后点击安装。", Left = 16, Top = 188, Width = 760, ForeColor = warning });
 		scroll.Controls.Add(install2);
 		}
 

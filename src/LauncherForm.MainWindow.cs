@@ -128,8 +128,8 @@ namespace QuataVel
 
         private Button ToolButton(string label, int width, bool primary)
         {
-            Button button = new Button { Text = label, Width = width, Height = 48, FlatStyle = FlatStyle.Flat, BackColor = primary ? green : Color.FromArgb(248, 251, 253), ForeColor = primary ? Color.FromArgb(22,16,5) : text, Font = new Font("Microsoft YaHei UI", 10F, primary ? FontStyle.Bold : FontStyle.Regular), Margin = new Padding(4) };
-            button.FlatAppearance.BorderColor = primary ? green : border;
+            Button button = new Button { Text = label, Width = width, Height = 48, FlatStyle = FlatStyle.Flat, BackColor = primary ? accent : Color.FromArgb(248, 251, 253), ForeColor = primary ? Color.FromArgb(22,16,5) : text, Font = new Font("Microsoft YaHei UI", 10F, primary ? FontStyle.Bold : FontStyle.Regular), Margin = new Padding(4) };
+            button.FlatAppearance.BorderColor = primary ? accent : border;
             button.FlatAppearance.MouseOverBackColor = primary ? Color.FromArgb(239,200,124) : Color.FromArgb(232,238,242);
             return button;
         }
@@ -168,7 +168,7 @@ namespace QuataVel
             catch { }
             Bitmap bitmap = new Bitmap(28, 28);
             using (Graphics g = Graphics.FromImage(bitmap))
-            using (SolidBrush brush = new SolidBrush(green))
+            using (SolidBrush brush = new SolidBrush(accent))
             {
                 g.Clear(Color.Transparent);
                 g.FillEllipse(brush, 2, 2, 24, 24);
@@ -395,7 +395,7 @@ namespace QuataVel
         {
             Button[] all = { startNav, envNav, settingsNav, memberNav, pluginNav, guideNav };
             foreach (Button b in all) { b.BackColor = Color.FromArgb(248, 251, 253); b.ForeColor = text; b.FlatAppearance.BorderColor = border; }
-            active.BackColor = Color.FromArgb(96, 105, 118); active.ForeColor = Color.White; active.FlatAppearance.BorderColor = green;
+            active.BackColor = Color.FromArgb(96, 105, 118); active.ForeColor = Color.White; active.FlatAppearance.BorderColor = accent;
         }
 
         private void ClearContent() { contentPanel.Controls.Clear(); }

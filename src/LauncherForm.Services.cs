@@ -122,7 +122,7 @@ public sealed partial class LauncherForm : Form {
         bool comfyHealthy;
         CheckRuntimeHealth(out bridgeHealthy, out comfyHealthy);
         if (bridgeHealthy && comfyHealthy) {
-            statusDot.BackColor = green;
+            statusDot.BackColor = accent;
             statusText.Text = "已连接";
             pidText.Text = "C:" + (comfyPid.HasValue ? comfyPid.Value.ToString() : "?") +
                 " / B:" + (bridgePid.HasValue ? bridgePid.Value.ToString() : "?");
@@ -584,7 +584,7 @@ public sealed partial class LauncherForm : Form {
         public void ToggleFollowLog(object sender, System.EventArgs e) {
             form.followLog = !form.followLog;
             follow.Text = form.followLog ? "跟随滚动" : "停止滚动";
-            follow.BackColor = form.followLog ? form.green : Color.FromArgb(248, 251, 253);
+            follow.BackColor = form.followLog ? form.accent : Color.FromArgb(248, 251, 253);
             follow.ForeColor = form.followLog ? Color.FromArgb(22, 16, 5) : form.text;
         }
     }
