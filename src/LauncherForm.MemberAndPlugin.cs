@@ -528,7 +528,7 @@ namespace QuataVel
             guide.Height = 250;
             guide.Margin = new Padding(16);
             guide.Controls.Add(SectionTitle("使用流程"));
-            guide.Controls.Add(new Label { Text = "版本：" + AppVersion + "    联系方式：QQ10000001", Left = 16, Top = 40, Width = 760, Height = 26, ForeColor = accent, Font = new Font("Microsoft YaHei UI", 10, FontStyle.Bold) });
+            guide.Controls.Add(new Label { Text = "版本：" + AppVersion + "    联系方式：QQ" + ContactQq, Left = 16, Top = 40, Width = 760, Height = 26, ForeColor = accent, Font = new Font("Microsoft YaHei UI", 10, FontStyle.Bold) });
             guide.Controls.Add(new Label { Left = 16, Top = 78, Width = 1040, Height = 140, ForeColor = Color.FromArgb(235, 229, 205), Font = new Font("Microsoft YaHei UI", 11), Text = "1. 点击“一键启动”，等待左下角显示“已连接”。\r\n\r\n2. 打开 Photoshop 的“增效工具/插件”菜单，进入“星野的AI修图平台”。\r\n\r\n3. 图生图先点“导出当前画布”，再选择功能并开始绘制；批量处理会按当前打开文档逐张回写。\r\n\r\n4. 如遇错误，先看启动器日志，再生成诊断包。"});
             wrap.Controls.Add(guide);
 

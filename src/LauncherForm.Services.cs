@@ -24,8 +24,8 @@ public sealed partial class LauncherForm : Form {
             }
             string packagesDir = Path.Combine(outputsDir, "packages");
             Directory.CreateDirectory(packagesDir);
-            string zip = Path.Combine(packagesDir, "GALVIRIA-plugin-v0.3.11.zip");
-            string ccx = Path.Combine(packagesDir, "GALVIRIA-plugin-v0.3.11.ccx");
+            string zip = Path.Combine(packagesDir, "GALVIRIA-plugin-" + AppVersion + ".zip");
+            string ccx = Path.Combine(packagesDir, "GALVIRIA-plugin-" + AppVersion + ".ccx");
             string temp = Path.Combine(packagesDir, "_plugin-package-temp");
             if (Directory.Exists(temp)) Directory.Delete(temp, true);
             Directory.CreateDirectory(temp);
