@@ -78,20 +78,20 @@ namespace QuataVel
 		fix.Controls.Add(new Label { Text = "注意：谨慎点击全部修复，一般情况下修复指定插件依赖即可", Left = 16, Top = 124, Width = 700, ForeColor = warning });
 		scroll.Controls.Add(fix); y += 154 + 16;
 
-		Panel install2 = Card(); install2.Left = 16; install2.Top = y; install2.Width = 1080; install2.Height = 218; install2.Controls.Add(SectionTitle("单个依赖安装"));
+		Panel packageCard = Card(); packageCard.Left = 16; packageCard.Top = y; packageCard.Width = 1080; packageCard.Height = 218; packageCard.Controls.Add(SectionTitle("单个依赖安装"));
 		packageText = InputBox(""); packageText.Left = 16; packageText.Top = 46; packageText.Width = 800;
 		Button update = ToolButton("更新", 70, false); update.Left = 830; update.Top = 42; update.Height = 36; update.Click += delegate { InvokePipPackage("install --upgrade", packageText.Text, "请输入要更新的依赖名称。"); };
 		Button uninstall = ToolButton("卸载", 70, false); uninstall.Left = 904; uninstall.Top = 42; uninstall.Height = 36; uninstall.Click += delegate { InvokePipPackage("uninstall -y", packageText.Text, "请输入要卸载的依赖名称。"); };
 		Button installPkg = ToolButton("安装", 70, false); installPkg.Left = 978; installPkg.Top = 42; installPkg.Height = 36; installPkg.Click += delegate { InvokePipPackage("install", packageText.Text, "请输入要安装的依赖名称。"); };
-		install2.Controls.Add(packageText); install2.Controls.Add(update); install2.Controls.Add(uninstall); install2.Controls.Add(installPkg);
-		install2.Controls.Add(new Label { Text = "格式说明：如 pydantic numpy==2.2.2 torch>=2.0.0，支持附加参数。", Left = 16, Top = 84, Width = 760, ForeColor = warning });
-		install2.Controls.Add(new Label { Text = "Wheel 安装", Left = 16, Top = 118, Width = 200, Height = 24, ForeColor = text, Font = new Font("Microsoft YaHei UI", 12, FontStyle.Bold) });
+		packageCard.Controls.Add(packageText); packageCard.Controls.Add(update); packageCard.Controls.Add(uninstall); packageCard.Controls.Add(installPkg);
+		packageCard.Controls.Add(new Label { Text = "格式说明：如 pydantic numpy==2.2.2 torch>=2.0.0，支持附加参数。", Left = 16, Top = 84, Width = 760, ForeColor = warning });
+		packageCard.Controls.Add(new Label { Text = "Wheel 安装", Left = 16, Top = 118, Width = 200, Height = 24, ForeColor = text, Font = new Font("Microsoft YaHei UI", 12, FontStyle.Bold) });
 		wheelText = InputBox(""); wheelText.Left = 16; wheelText.Top = 150; wheelText.Width = 860;
 		Button pickWheel = ToolButton("打开", 70, false); pickWheel.Left = 890; pickWheel.Top = 146; pickWheel.Height = 36; pickWheel.Click += delegate { PickFile(wheelText, "Wheel files (*.whl)|*.whl|All files (*.*)|*.*"); SetHint(string.IsNullOrWhiteSpace(wheelText.Text) ? "未选择 Wheel 文件" : "已选择 Wheel 文件"); };
 		Button installWheel = ToolButton("安装", 70, false); installWheel.Left = 966; installWheel.Top = 146; installWheel.Height = 36; installWheel.Click += delegate { InvokeWheelInstall(wheelText.Text); };
-		install2.Controls.Add(wheelText); install2.Controls.Add(pickWheel); install2.Controls.Add(installWheel);
-		install2.Controls.Add(new Label { Text = "说明：支持通过打开选择本地 .whl 文件，或直接粘贴 .whl 路径后点击安装。", Left = 16, Top = 188, Width = 760, ForeColor = warning });
-		scroll.Controls.Add(install2);
+		packageCard.Controls.Add(wheelText); packageCard.Controls.Add(pickWheel); packageCard.Controls.Add(installWheel);
+		packageCard.Controls.Add(new Label { Text = "说明：支持通过打开选择本地 .whl 文件，或直接粘贴 .whl 路径后点击安装。", Left = 16, Top = 188, Width = 760, ForeColor = warning });
+		scroll.Controls.Add(packageCard);
 		}
 
 		private void ShowSettingsPage()

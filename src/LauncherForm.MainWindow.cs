@@ -427,8 +427,8 @@ namespace QuataVel
             Button follow = ToolButton("跟随滚动", 88, true);
             Button[] buttons = { start, restart, stop, diag, clear, follow };
             top.Resize += (sender, e) => { int left = Math.Max(12, top.Width - 12); foreach (Button b in buttons) { left -= b.Width; b.Left = left; left -= 8; } };
-            int left2 = Math.Max(12, top.Width - 12);
-            foreach (Button b in buttons) { left2 -= b.Width; b.Left = left2; left2 -= 8; }
+            int buttonLeft = Math.Max(12, top.Width - 12);
+            foreach (Button b in buttons) { buttonLeft -= b.Width; b.Left = buttonLeft; buttonLeft -= 8; }
             foreach (Button b in buttons) { b.Top = 10; top.Controls.Add(b); }
             start.Click += (sender, e) => StartAll();
             restart.Click += (sender, e) => RestartAll();

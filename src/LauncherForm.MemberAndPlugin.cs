@@ -43,12 +43,12 @@ namespace QuataVel
             Action layoutButtons = () =>
             {
                 int cursor = top.ClientSize.Width - 6;
-                int top_ = Math.Max(2, (top.ClientSize.Height - 40) / 2);
+                int buttonTop = Math.Max(2, (top.ClientSize.Height - 40) / 2);
                 for (int index = 0; index < buttons.Length; index++)
                 {
                     var button = buttons[index];
                     button.Left = cursor - button.Width;
-                    button.Top = top_;
+                    button.Top = buttonTop;
                     cursor = button.Left - 8;
                 }
             };
@@ -422,12 +422,12 @@ namespace QuataVel
             Action layoutButtons = () =>
             {
                 int cursor = top.ClientSize.Width;
-                int top_ = Math.Max(2, (top.ClientSize.Height - 40) / 2);
+                int buttonTop = Math.Max(2, (top.ClientSize.Height - 40) / 2);
                 for (int index = 0; index < buttons.Length; index++)
                 {
                     var button = buttons[index];
                     button.Left = cursor - button.Width;
-                    button.Top = top_;
+                    button.Top = buttonTop;
                     cursor = button.Left - 8;
                 }
             };

@@ -237,7 +237,7 @@ public sealed partial class LauncherForm : Form {
         try {
             Directory.CreateDirectory(Path.GetDirectoryName(stdout));
             string stamp = DateTime.Now.ToString("yyyyMMdd-HHmmss-fff");
-            string wrapper = Path.Combine(logsDir, "run-" + safeNameForFile(Path.GetFileNameWithoutExtension(fileName), "task") + "-" + stamp + ".cmd");
+            string wrapper = Path.Combine(logsDir, "run-" + SafeNameForFile(Path.GetFileNameWithoutExtension(fileName), "task") + "-" + stamp + ".cmd");
             string marker = ServiceStarter.EscapeCmd("===== " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " START " + fileName + " " + arguments + " =====");
             string[] wrapperLines = {
                 "@echo off",
@@ -262,7 +262,7 @@ public sealed partial class LauncherForm : Form {
         }
     }
 
-    private string safeNameForFile(string value, string fallback) {
+    private string SafeNameForFile(string value, string fallback) {
         string text = string.IsNullOrWhiteSpace(value) ? fallback : value;
         foreach (char c in Path.GetInvalidFileNameChars()) text = text.Replace(c, '_');
         return string.IsNullOrWhiteSpace(text) ? fallback : text;
