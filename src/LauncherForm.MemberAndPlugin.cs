@@ -272,12 +272,11 @@ namespace QuataVel
                     string url = ExtractJsonString(body, "download_url");
                     if (string.IsNullOrWhiteSpace(url)) url = ExtractJsonString(body, "downloadUrl");
                     string notes = ExtractJsonString(body, "notes");
-                    string notesVersion = ExtractJsonString(body, "version");
                     string notesAt = ExtractJsonString(body, "notesAt");
                     string sha = ExtractJsonString(body, "sha256");
                     bool available = !string.IsNullOrWhiteSpace(version) && CompareVersionText(version, PluginVersion()) > 0;
                     string launcherInfo = LauncherUpdateSummary(apiBaseUrl);
-                    string text = "插件当前版本：" + PluginVersion() + "\r\n最新版本：" + (string.IsNullOrWhiteSpace(version) ? "未发布" : version) + (available ? "\r\n发现新版本。" : "\r\n已是最新版。") + (String.IsNullOrWhiteSpace(notes) ? "" : "\r\n更新内容：" + notes + (String.IsNullOrWhiteSpace(notesVersion) ? "" : " (" + notesVersion + (String.IsNullOrWhiteSpace(notesAt) ? "" : ", " + notesAt) + ")")) + launcherInfo;
+                    string text = "插件当前版本：" + PluginVersion() + "\r\n最新版本：" + (string.IsNullOrWhiteSpace(version) ? "未发布" : version) + (available ? "\r\n发现新版本。" : "\r\n已是最新版。") + (String.IsNullOrWhiteSpace(notes) ? "" : "\r\n更新内容：" + notes + (String.IsNullOrWhiteSpace(version) ? "" : " (" + version + (String.IsNullOrWhiteSpace(notesAt) ? "" : ", " + notesAt) + ")")) + launcherInfo;
                     updateInfo.BeginInvoke(new Action(() => updateInfo.Text = text));
                     if (installIfAvailable && available && !string.IsNullOrWhiteSpace(url))
                     {
@@ -330,11 +329,10 @@ namespace QuataVel
                     string url = ExtractJsonString(body, "download_url");
                     if (string.IsNullOrWhiteSpace(url)) url = ExtractJsonString(body, "downloadUrl");
                     string notes = ExtractJsonString(body, "notes");
-                    string notesVersion = ExtractJsonString(body, "version");
                     string notesAt = ExtractJsonString(body, "notesAt");
                     string sha = ExtractJsonString(body, "sha256");
                     bool available = !string.IsNullOrWhiteSpace(version) && CompareVersionText(version, AppVersion) > 0;
-                    string text = "启动器当前版本：" + AppVersion + "\r\n最新版本：" + (string.IsNullOrWhiteSpace(version) ? "未发布" : version) + (available ? "\r\n发现启动器新版本。" : "\r\n启动器已是最新版。") + (String.IsNullOrWhiteSpace(notes) ? "" : "\r\n更新内容：" + notes + (String.IsNullOrWhiteSpace(notesVersion) ? "" : " (" + notesVersion + (String.IsNullOrWhiteSpace(notesAt) ? "" : ", " + notesAt) + ")"));
+                    string text = "启动器当前版本：" + AppVersion + "\r\n最新版本：" + (string.IsNullOrWhiteSpace(version) ? "未发布" : version) + (available ? "\r\n发现启动器新版本。" : "\r\n启动器已是最新版。") + (String.IsNullOrWhiteSpace(notes) ? "" : "\r\n更新内容：" + notes + (String.IsNullOrWhiteSpace(version) ? "" : " (" + version + (String.IsNullOrWhiteSpace(notesAt) ? "" : ", " + notesAt) + ")"));
                     updateInfo.BeginInvoke(new Action(() => updateInfo.Text = text));
                     if (installIfAvailable && available && !string.IsNullOrWhiteSpace(url))
                     {
@@ -586,8 +584,7 @@ namespace QuataVel
 
         private string PluginVersion()
         {
-            string value = AppVersion;
-            return value.TrimStart('v', 'V');
+            return AppVersion.TrimStart('v', 'V');
         }
 
         private List<string> GetPhotoshopPluginTargets()
